@@ -319,7 +319,7 @@ namespace Velvarel.Setup
                     "3.  Open het tabblad 'Velvarel' en klik op 'Assistent'.";
                 _startRevit.Text = "Start Revit " + _launchYear;
                 _startRevit.Visible = _launchYear > 0 && Installer.RevitExe(_launchYear) != null;
-                AcceptButton = _startRevit.Visible ? (IButtonControl)_startRevit : _close;
+                AcceptButton = _startRevit.Visible ? _startRevit : _close;
                 ShowPage(_done);
             }
             catch (Exception ex)
