@@ -26,7 +26,7 @@ namespace Velvarel.Setup
         };
         private readonly Label _text = new Label
         {
-            ForeColor = Color.FromArgb(0x6b, 0x72, 0x80),
+            ForeColor = SetupForm.Muted,
             Location = new Point(24, 56), Size = new Size(412, 112),
         };
         private readonly Button _closeBtn = SetupForm.PrimaryButton("Revit afsluiten");

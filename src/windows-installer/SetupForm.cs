@@ -39,7 +39,7 @@ namespace Velvarel.Setup
             _uninstallMode = uninstallMode;
 
             // Niets heet meer "setup".
-            Text = "Velvarel voor Revit 0.8.4";
+            Text = "Velvarel voor Revit " + Installer.Version;
 
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
@@ -79,12 +79,12 @@ namespace Velvarel.Setup
                 string current = string.Join(", ", velvarelYears
                     .Select(Installer.InstalledVersion).Where(v => v != null).Distinct());
                 AddHeader(_choose, "Velvarel bijwerken",
-                    "Geïnstalleerd: " + current + "  →  nieuw: 0.8.4");
+                    "Geïnstalleerd: " + current + "  →  nieuw: " + Installer.Version);
                 _install.Text = "Bijwerken";
             }
             else
             {
-                AddHeader(_choose, "Velvarel voor Revit", "AI-assistent direct in Revit · versie 0.8.4", wordmark: true);
+                AddHeader(_choose, "Velvarel voor Revit", "AI-assistent direct in Revit · versie " + Installer.Version, wordmark: true);
             }
 
             List<int> supported;
@@ -147,7 +147,7 @@ namespace Velvarel.Setup
 
                 string status = !ok ? "niet ondersteund"
                     : installed == null ? "gevonden"
-                    : installed == "0.8.4" ? "al geïnstalleerd · opnieuw installeren"
+                    : installed == Installer.Version ? "al geïnstalleerd · opnieuw installeren"
                     : "versie " + installed + " → wordt bijgewerkt";
 
                 var lbl = new Label
@@ -172,7 +172,7 @@ namespace Velvarel.Setup
 
             _choose.Controls.Add(Place(
                 Hint(_isUpdate
-                    ? "Alle bestanden worden vervangen door versie 0.8.4. Je API-sleutel en instellingen blijven bewaard."
+                    ? "Alle bestanden worden vervangen door versie " + Installer.Version + ". Je API-sleutel en instellingen blijven bewaard."
                     : "Installeert per gebruiker, zonder beheerdersrechten. Duurt een paar seconden."),
                 36, 384, 468, 36));
 
@@ -204,7 +204,7 @@ namespace Velvarel.Setup
 
         void BuildUninstallChoose()
         {
-            AddHeader(_choose, "Velvarel verwijderen", "Versie 0.8.4");
+            AddHeader(_choose, "Velvarel verwijderen", "Versie " + Installer.Version);
 
             var years = Installer.InstalledVelvarelYears();
             _choose.Controls.Add(Place(TextLabel(
@@ -305,7 +305,7 @@ namespace Velvarel.Setup
 
                 _launchYear = naOpKeuze.Count > 0 ? naOpKeuze.Max() : 0;
                 _doneTitle.Text = _isUpdate ? "Bijgewerkt!" : "Klaar!";
-                _doneText.Text = "Velvarel 0.8.4 is " +
+                _doneText.Text = "Velvarel " + Installer.Version + " is " +
                     (_isUpdate ? "bijgewerkt" : "geïnstalleerd") + " voor Revit " +
                     string.Join(", ", done) + "." +
                     (_isUpdate ? " Je API-sleutel en instellingen zijn bewaard." : "") +
@@ -436,7 +436,7 @@ namespace Velvarel.Setup
         }
 
         static readonly Color Ink     = Color.FromArgb(20, 24, 33);
-        static readonly Color Muted   = Color.FromArgb(107, 114, 128);
+        internal static readonly Color Muted   = Color.FromArgb(107, 114, 128);
         static readonly Color Line    = Color.FromArgb(230, 232, 236);
         static readonly Color Surface = Color.FromArgb(245, 246, 248);
         static readonly Color Accent  = Color.FromArgb(194, 65, 12);
