@@ -301,9 +301,9 @@ namespace Velvarel.Setup
                 // versies kiezen we de nieuwste.
                 var open = Installer.RunningRevits().Select(r => r.Year)
                     .Where(done.Contains).Distinct().OrderBy(y => y).ToList();
-                var naOpKeuze = done.Where(y => !open.Contains(y)).ToList();
+                var notOpen = done.Where(y => !open.Contains(y)).ToList();
 
-                _launchYear = naOpKeuze.Count > 0 ? naOpKeuze.Max() : 0;
+                _launchYear = notOpen.Count > 0 ? notOpen.Max() : 0;
                 _doneTitle.Text = _isUpdate ? "Bijgewerkt!" : "Klaar!";
                 _doneText.Text = "Velvarel " + Installer.Version + " is " +
                     (_isUpdate ? "bijgewerkt" : "geïnstalleerd") + " voor Revit " +
